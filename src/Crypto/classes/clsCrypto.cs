@@ -362,7 +362,7 @@ namespace cryptows.classes
             // 
             int _accno = 0;
             CryptoHolding _hold = new CryptoHolding();
-            _hold.CryptoID = _db.CryptoHolding.Max(p => p.CryptoID);
+            _hold.CryptoID = _db.CryptoHolding.Max(p => (int?)p.CryptoID) ?? 0;
             _hold.CryptoID++;
             
             var _acc = _db.accMaster
@@ -506,7 +506,7 @@ namespace cryptows.classes
             int accno = 0;
 	        try
 	        {
-                accno = _db.accMaster.Max(p => p.AccNo);
+                accno = _db.accMaster.Max(p => (int?)p.AccNo) ?? 0;
     		    accno++;
     		    accMaster _acc = new accMaster
                 {

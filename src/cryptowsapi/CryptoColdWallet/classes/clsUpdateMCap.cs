@@ -28,7 +28,7 @@ namespace cryptows.classes
                     retVal= true;
                     if (retVal)
                     try {
-                        string resultData = "https://api.coinmarketcap.com/v1/ticker/?convert=aud&limit=100";
+                        string resultData = AppSettings.Configuration["CoinMarketUrl"];
                         using (var httpClient = new HttpClient()) {
                             using (var response = httpClient.GetAsync(resultData).Result)
                             {
