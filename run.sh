@@ -5,8 +5,9 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-command -v pg_ctlcluster >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql; }
-pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+[ -x /usr/lib/postgresql/15/bin/postgres ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql; }
+# a machine restored from an image taken while the cluster ran keeps its socket lock, which blocks the start
+pg_lsclusters -h 15 main | grep -q online || { rm -f /var/run/postgresql/.s.PGSQL.5432.lock; pg_ctlcluster 15 main start; }
 pg() { su postgres -c "psql -qtAc \"$1\""; }
 [ -z "${FRESH:-}" ] || pg "DROP DATABASE IF EXISTS crypto WITH (FORCE)"
 [ -n "$(pg "SELECT 1 FROM pg_roles WHERE rolname = 'crypto'")" ] || pg "CREATE ROLE crypto LOGIN PASSWORD 'crypto'"
