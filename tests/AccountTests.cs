@@ -1,7 +1,11 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
+using System.Security.Claims;
+using System.Text;
 using CryptoDataModel;
 using cryptows.classes;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.IdentityModel.Tokens;
 using Xunit;
 
 namespace CryptoColdWallet.Tests
@@ -44,11 +48,17 @@ namespace CryptoColdWallet.Tests
         }
 
         [Fact]
-        public async Task ValidateToken_AcceptsIssuedToken()
+        public async Task ValidateToken_AcceptsIssuedToken_RefusesExpiredOne()
         {
             var login = await LogIn();
             var response = await Post("ValidateToken", new UserToken { tokenstring = (string)login["tokenstring"] });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+
+            // a token issued eight days ago, past its seven days
+            var key = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(new AppSettings().Secret));
+            string expired = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: new[] { new Claim("unique_name", (string)login["id"]) },
+                notBefore: DateTime.UtcNow.AddDays(-8), expires: DateTime.UtcNow.AddDays(-1), signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256)));
+            Assert.False((await Post("ValidateToken", new UserToken { tokenstring = expired })).IsSuccessStatusCode);
         }
 
         [Fact]
@@ -64,16 +74,25 @@ namespace CryptoColdWallet.Tests
         }
 
         [Fact]
-        public async Task UpdateProfile_StoresChange()
+        public async Task UpdateProfile_StoresChange_RefusesOthersIdAndTakenUsername()
         {
             var login = await LogIn();
-            var change = new UserDto { id = (int)login["id"], firstName = "Anne", lastName = "Leigh", username = (string)login["username"], email = "anne@example.org" };
+            var change = new UserDto { id = (int)login["id"], firstName = "Anne", lastName = "Leigh", username = (string)login["username"], email = "anne@example.org", tokenstring = (string)login["tokenstring"] };
             Assert.Equal(HttpStatusCode.OK, (await Post("UpdateProfile", change)).StatusCode);
+
+            // another user may not change the first one's profile, nor take the first one's username
+            var other = await LogIn();
+            change.tokenstring = (string)other["tokenstring"];
+            change.firstName = "Other";
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Post("UpdateProfile", change)).StatusCode);
+            change.id = (int)other["id"];
+            Assert.Equal(HttpStatusCode.BadRequest, (await Post("UpdateProfile", change)).StatusCode);
 
             var profile = await Get("GetById?tokenstring=" + login["tokenstring"]);
             Assert.Equal("Anne", (string)profile["firstName"]);
             Assert.Equal("Leigh", (string)profile["lastName"]);
             Assert.Equal("anne@example.org", (string)profile["email"]);
+            Assert.Equal(other["username"], (await Get("GetById?tokenstring=" + other["tokenstring"]))["username"]);
         }
 
         [Fact]

@@ -123,5 +123,6 @@ namespace CryptoDataModel
         public string username {set;get;}
         public string email {set;get;}
         public string password {set;get;}
+        public string tokenstring {set;get;}
     }
 }

@@ -313,7 +313,7 @@ namespace cryptows.classes
                                         .Where(l => l.id == coin).FirstOrDefault();
                                         
 	                view.coinHistory  = _db.CryptoValueMCap
-			                    .Where(l => l.id == coin && l.valueDate.Month == DateTime.Now.Month)
+			                    .Where(l => l.id == coin && l.valueDate.Month == DateTime.Now.Month && l.valueDate.Year == DateTime.Now.Year)
 			                    .OrderBy(l => l.last_updated)
 		                        .Select(l => new StatsByDate(){ valueDate = l.valueDate.ToString("dd/MM/yyyy HH:mm"), 
 		                        currentValue = l.price_aud, profit = 0})

@@ -238,6 +238,8 @@ namespace cryptows.classes
         [HttpPost("[action]")]
         public IActionResult UpdateProfile([FromBody]UserDto userDto){
             _userService = new UserService();
+            if (string.IsNullOrEmpty(userDto.tokenstring) || _userService.GetUserNoFromToken(userDto.tokenstring) != userDto.id)
+                return Unauthorized();
                if (_userService.UpdateUser(userDto))
                 return Ok();
             else 

@@ -124,6 +124,7 @@ namespace cryptows.classes
 
         public string GetUserFromToken(string sToken) { 
             var handler = new JwtSecurityTokenHandler();
+            handler.ValidateToken(sToken, TokenChecks(), out _);
             var JwtToken = handler.ReadToken(sToken) as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
             return (UserID.ToString());
@@ -131,11 +132,17 @@ namespace cryptows.classes
 
         public int GetUserNoFromToken(string sToken) { 
             var handler = new JwtSecurityTokenHandler();
+            handler.ValidateToken(sToken, TokenChecks(), out _);
             var JwtToken = handler.ReadToken(sToken) as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
             int.TryParse(UserID.ToString(),out int usernum);
             return usernum;
         }
+
+        // a token must carry the signature that authenticate gives it, and be unexpired
+        private static TokenValidationParameters TokenChecks() => new TokenValidationParameters {
+            IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(new AppSettings().Secret)),
+            ValidateIssuer = false, ValidateAudience = false };
 
 
 
@@ -160,6 +167,8 @@ namespace cryptows.classes
                 try
                 {
                     var user = _db.Users.Where(s=>s.Id == userDto.id).SingleOrDefault();
+                    if (_db.Users.Any(x => x.Username == userDto.username && x.Id != userDto.id))
+                        throw new AppException("Username " + userDto.username + " is already taken");
                     user.FirstName=userDto.firstName;
                     user.LastName=userDto.lastName;
                     user.Username=userDto.username;

@@ -82,10 +82,11 @@ namespace cryptows.classes
                     try {
                                 wsResult.coinHistory= _db.CryptoValueMCap
                                 .Where(l => l.id ==item.id)
+                                .OrderByDescending(l => l.last_updated)
+                                .Take(200)
                                 .OrderBy(l => l.last_updated) 
                                 .Select(o => new StatsByDate() {
                                     valueDate=o.valueDate.ToString("dd/MM/yyyy HH:mm"),currentValue =o.price_aud ,profit = 0 })
-                                .Take(200)
                                 .ToList();
                     }
                     catch(Exception e) {
