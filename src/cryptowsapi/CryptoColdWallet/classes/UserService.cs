@@ -124,16 +124,16 @@ namespace cryptows.classes
 
         public string GetUserFromToken(string sToken) { 
             var handler = new JwtSecurityTokenHandler();
-            handler.ValidateToken(sToken, TokenChecks(), out _);
-            var JwtToken = handler.ReadToken(sToken) as JwtSecurityToken;
+            handler.ValidateToken(sToken, TokenChecks(), out SecurityToken validToken);
+            var JwtToken = validToken as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
             return (UserID.ToString());
         }
 
         public int GetUserNoFromToken(string sToken) { 
             var handler = new JwtSecurityTokenHandler();
-            handler.ValidateToken(sToken, TokenChecks(), out _);
-            var JwtToken = handler.ReadToken(sToken) as JwtSecurityToken;
+            handler.ValidateToken(sToken, TokenChecks(), out SecurityToken validToken);
+            var JwtToken = validToken as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
             int.TryParse(UserID.ToString(),out int usernum);
             return usernum;
