@@ -64,7 +64,7 @@ namespace cryptows.classes
 	        return _clist;
         }
         
-        // Cashed values
+        // Cached values
         //
         public IEnumerable<CryptoPublicScreen> PublicValues()
         {
@@ -80,7 +80,7 @@ namespace cryptows.classes
                     .Single();
     
                     
-                    _clist = JsonConvert.DeserializeObject<IEnumerable<CryptoPublicScreen>>(_row.jsondata) as List<CryptoPublicScreen>;
+                    _clist = JsonConvert.DeserializeObject<List<CryptoPublicScreen>>(_row.jsondata);
 
                 }
             }
@@ -112,11 +112,11 @@ namespace cryptows.classes
 	            decimal totalCoinValue;
 	            try
 	            {
-    	            totalCoinValue = Convert.ToDecimal(_db.vwCryptoValue
+    	            totalCoinValue = _db.vwCryptoValue
     	                            .Where(i => i.Client == ClientNo)
-    	                            .Sum(i => i.qnty * i.latestvalue));
+    	                            .Sum(i => i.qnty * i.latestvalue);
     	                
-    	            cs.totalValue = Convert.ToDecimal(totalCoinValue);
+    	            cs.totalValue = totalCoinValue;
                 } catch (Exception ex) {
                     throw new AppException(ex.Message);
                 }
@@ -189,7 +189,7 @@ namespace cryptows.classes
                         .Where(i => i.AccNo == _accno)
                         .Sum(i => i.qnty * i.Price);
 
-                cs.cstats.tot_profit = cs.cstats.hold_profit + cs.cstats.sold_profit; ;
+                cs.cstats.tot_profit = cs.cstats.hold_profit + cs.cstats.sold_profit;
                 if(cs.cstats.tot_invested > 0)
                 {
                     cs.cstats.tot_profitperc = cs.cstats.tot_profit / cs.cstats.tot_invested;
@@ -202,15 +202,12 @@ namespace cryptows.classes
         //
         // Get Account no for client stats
         //
-        private int GetAccno(int ClientNo, CryptoContext _db2)
+        private int GetAccno(int ClientNo, CryptoContext db)
         {
-            int accno = 0;
-            accno = _db2.accMaster
+            return db.accMaster
                     .Where(l => l.Client == ClientNo)
                     .Select(l => l.AccNo)
                     .FirstOrDefault();
-            
-            return accno;
         }
         
         //
@@ -265,8 +262,7 @@ namespace cryptows.classes
                     throw new AppException(ex.Message);
                 }
                 
-                transactionhistory _trans = new transactionhistory();
-                _trans = _db.CryptoHolding
+                transactionhistory _trans = _db.CryptoHolding
                             .Where(l => l.ID == HoldingId)
 		                    .Select(cl => new transactionhistory(){ id = cl.ID, buysell = 1, 
 		                            transdate = cl.DatePurchased.ToString("dd/MM/yyyy HH:mm"), 
@@ -275,8 +271,7 @@ namespace cryptows.classes
 		        view.transactions.Add(_trans);
 		        firstPrice = _trans.price;
 		
-	            List<transactionhistory> _sales = new List<transactionhistory>();
-                _sales = _db.CryptoSales
+	            List<transactionhistory> _sales = _db.CryptoSales
                         .Where(l => l.holdingid == HoldingId)
 		                .Select(cl => new transactionhistory(){ id = cl.recid, buysell = 0, 
 		                        transdate = cl.DateSold.ToString("dd/MM/yyyy HH:mm"), 
