@@ -18,19 +18,15 @@ namespace cryptows.classes
         
         private bool GetCryptoValues(bool UpdateHourly = true)
         {   
-            bool retVal=false;
             int cnt=0;
             DateTime lastUpdated;
 
             using (CryptoContext _db = new CryptoContext())
             { 
-                try{
-                    retVal= true;
-                    if (retVal)
                     try {
-                        string resultData = AppSettings.Configuration["CoinMarketUrl"];
+                        string coinMarketUrl = AppSettings.Configuration["CoinMarketUrl"];
                         using (var httpClient = new HttpClient()) {
-                            using (var response = httpClient.GetAsync(resultData).Result)
+                            using (var response = httpClient.GetAsync(coinMarketUrl).Result)
                             {
                                 using (var content = response.Content)
                                 {
@@ -55,10 +51,6 @@ namespace cryptows.classes
                     catch(Exception e) {
                         throw new AppException(e.Message);
                     }
-                }
-                finally {
-                  
-                }
             }
             return cnt>0;
         }
@@ -69,13 +61,13 @@ namespace cryptows.classes
             {   
                 var resultscreen=new List<vwPublic>();
                 try{
-                    resultscreen = _db.vwPublic.Select(q=>q).Take(10).ToList();
+                    resultscreen = _db.vwPublic.Take(10).ToList();
                 }
                 catch(Exception e) {
                    throw new AppException("Crypto current values not found " + e.Message);
                 }
 
-               List<CryptoPublicScreen> wsResult2 =new List<CryptoPublicScreen>();
+               List<CryptoPublicScreen> wsResults =new List<CryptoPublicScreen>();
                 foreach (vwPublic item in resultscreen) {
                     CryptoPublicScreen wsResult = new CryptoPublicScreen();
                     wsResult.mcap=item;
@@ -92,13 +84,13 @@ namespace cryptows.classes
                     catch(Exception e) {
                         throw new AppException(e.Message);
                     }
-                        wsResult2.Add(wsResult);
+                        wsResults.Add(wsResult);
                 }
 
-                if (wsResult2 !=null) {
+                if (wsResults !=null) {
                     try {
-                            var usrcache = _db.PublicTempData.Where(d=> d.ID == 1).Single();
-                            usrcache.jsondata=JsonConvert.SerializeObject(wsResult2);
+                            var publicCache = _db.PublicTempData.Where(d=> d.ID == 1).Single();
+                            publicCache.jsondata=JsonConvert.SerializeObject(wsResults);
                             _db.SaveChanges();
                     }
                     catch(Exception e) {
