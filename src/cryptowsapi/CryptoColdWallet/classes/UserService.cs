@@ -33,8 +33,7 @@ namespace cryptows.classes
                     return user;
                 }
             }
-            catch(Exception e) {
-                string msg=e.Message;
+            catch(Exception) {
                 return null;
             }
 
@@ -70,7 +69,6 @@ namespace cryptows.classes
 
             user.PasswordHash = passwordHash;
             user.PasswordSalt = passwordSalt;
-            user.email=user.email;
 
                 try {
                 _db.Users.Add(user);
@@ -127,7 +125,7 @@ namespace cryptows.classes
             handler.ValidateToken(sToken, TokenChecks(), out SecurityToken validToken);
             var JwtToken = validToken as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
-            return (UserID.ToString());
+            return UserID;
         }
 
         public int GetUserNoFromToken(string sToken) { 
@@ -135,7 +133,7 @@ namespace cryptows.classes
             handler.ValidateToken(sToken, TokenChecks(), out SecurityToken validToken);
             var JwtToken = validToken as JwtSecurityToken;
             var UserID = JwtToken.Claims.First(claim => claim.Type ==  "unique_name").Value;
-            int.TryParse(UserID.ToString(),out int usernum);
+            int.TryParse(UserID,out int usernum);
             return usernum;
         }
 
@@ -174,9 +172,8 @@ namespace cryptows.classes
                     user.Username=userDto.username;
                     user.email = userDto.email;
                     _db.SaveChanges();
-                    retVal=true;
                 }
-                catch(AppException e) {
+                catch(AppException) {
                     retVal=false;
                 }
             } 
