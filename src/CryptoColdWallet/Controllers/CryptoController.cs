@@ -123,12 +123,11 @@ namespace cryptows.classes
         {   
             int cliNo=0;
             clsCrypto wsCP = new clsCrypto(){_db=_db};
-            CryptoCoinView wsResult = new CryptoCoinView();
             // no login as public view
             if (!string.IsNullOrEmpty(_param.tokenstring))
                 // get client from token
                 cliNo=GetClientNo(_param.tokenstring);
-                return wsCP.CryptoCoinView(cliNo,_param.holdingid);
+            return wsCP.CryptoCoinView(cliNo,_param.holdingid);
 
         }
 
@@ -177,7 +176,6 @@ namespace cryptows.classes
         [HttpPost("[action]")]
         public IActionResult ValidateToken([FromBody]UserToken usertoken)
         {
-                var handler = new JwtSecurityTokenHandler();
                 try
                 {
                    _userService = new UserService();
